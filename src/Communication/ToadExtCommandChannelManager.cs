@@ -166,6 +166,10 @@ namespace Torritix.Toad.Communication
 			EndpointAddress endPointAddress = new EndpointAddress(new Uri(ToadAddresses.ToadExtCommandService));
 			// Transport security on the local pipe; the address comes from ToadAddresses.
 			Torritix.Common.Communication.IToadExtCommandChannel toadExtCommandChannel = ChannelFactory<IToadExtCommandChannel>.CreateChannel(new NetNamedPipeBinding(NetNamedPipeSecurityMode.Transport), endPointAddress);
+			// A proxy that faults or closes is dropped at once.
+			toadExtCommandChannel.Faulted += OnChannelFaulted;
+			toadExtCommandChannel.Closing += OnChannelClosing;
+			toadExtCommandChannel.Closed += OnChannelClosed;
 
 			toadExtCommandChannel.Open();
 

@@ -50,10 +50,10 @@ namespace Torritix.Toad.Communication
 					if (bStarted)
 					{
 						// Wait the app starts program, the Toad (the Toad app resets starting state flag and a program is ready to use backpipe).
-						bool bWaited2 = ToadProcess.WaitInterprocessWhileToadAppBeginAndEndStarting();
+						bool bWaitedStarting = ToadProcess.WaitInterprocessWhileToadAppBeginAndEndStarting();
 
 						// Check the singleton services as a result of starting entry point: Main()
-						if (bWaited2 && !ToadSingletonServicesHelper.WaitIsInterprocessSingletonServicesPresent())
+						if (bWaitedStarting && !ToadSingletonServicesHelper.WaitIsInterprocessSingletonServicesPresent())
 						{
 							TimeSpan timeSpanWaiting = DateTime.Now - dateTimeBegin;
 							// Singleton services still weren't started. Something wrong.
@@ -87,7 +87,7 @@ namespace Torritix.Toad.Communication
 			get
 			{
 				Torritix.Common.Communication.IToadExtCommandContract contract = null;
-				Exception exception1 = null;
+				Exception exceptionOriginal = null;
 
 				try
 				{
@@ -104,33 +104,33 @@ namespace Torritix.Toad.Communication
 						contract = s_lzIToadExtCommandContract.Value;
 					}
 				}
-				catch (Exception exception2)
+				catch (Exception exception)
 				{
-					exception1 = exception2;
+					exceptionOriginal = exception;
 				}
 
-				if (exception1 != null)
+				if (exceptionOriginal != null)
 				{
 					// make sure that the proxy is closed/aborted
-					Exception exception3 = null;
+					Exception exceptionReset = null;
 
 					try
 					{
 						Reset();
 					}
-					catch (Exception exception4)
+					catch (Exception exception)
 					{
-						exception3 = exception4;
+						exceptionReset = exception;
 					}
 
-					if (exception3 != null)
+					if (exceptionReset != null)
 					{
 						// Both failures are kept, so the cleanup error does not hide the original
 						// one.
-						exception1 = new AggregateException(new Exception[] { exception1, exception3 });
+						exceptionOriginal = new AggregateException(new Exception[] { exceptionOriginal, exceptionReset });
 					}
 
-					throw exception1;
+					throw exceptionOriginal;
 				}
 
 				return contract;
@@ -244,35 +244,35 @@ namespace Torritix.Toad.Communication
 
 			IToadExtCommandContract channelService = GetToadExtCommandService(toadAppId);
 
-			Exception exception1 = null;
+			Exception exceptionOriginal = null;
 			try
 			{
                 bResult = funcChannelOperation(channelService);
 			}
-			catch (CommunicationException exception2)
+			catch (CommunicationException exception)
 			{
-				exception1 = exception2;
+				exceptionOriginal = exception;
 			}
 
 			// There can be a situation, when the service becomes unavailable to complete the command. We restart communication and send the command again.
-			if (exception1 != null)
+			if (exceptionOriginal != null)
 			{
 				// make sure that the proxy is closed/aborted
-				Exception exception3 = null;
+				Exception exceptionReset = null;
 
 				try
 				{
 					Reset();
 				}
-				catch (Exception exception4)
+				catch (Exception exception)
 				{
-					exception3 = exception4;
+					exceptionReset = exception;
 				}
 
-				if (exception3 != null)
+				if (exceptionReset != null)
 				{
-					exception1 = new AggregateException(new Exception[] { exception1, exception3 });
-					throw exception1;
+					exceptionOriginal = new AggregateException(new Exception[] { exceptionOriginal, exceptionReset });
+					throw exceptionOriginal;
 				}
 
 				// The reset dropped the proxy, so fetching the service again builds a fresh one

@@ -30,8 +30,6 @@ namespace Torritix.Toad.Communication
 		/// </summary>
 		public static Torritix.Common.Communication.IToadExtCommandContract GetToadExtCommandService(Torritix.Common.Map.ToadAppId toadAppId)
 		{
-			DateTime dateTimeBegin = DateTime.Now;
-            
             // "Not even running" path.
 			if (ToadSingletonServicesHelper.AllowedToStartToadProcess && !ToadProcess.IsInterprocessSingletonServices)
 			{
@@ -55,13 +53,8 @@ namespace Torritix.Toad.Communication
 						// Check the singleton services as a result of starting entry point: Main()
 						if (bWaitedStarting && !ToadSingletonServicesHelper.WaitIsInterprocessSingletonServicesPresent())
 						{
-							TimeSpan timeSpanWaiting = DateTime.Now - dateTimeBegin;
 							// Singleton services still weren't started. Something wrong.
 							throw new CommunicationException(string.Format("Could not found Toad external command service. Try to start '{0}' manually", CommonConstants.AppFileNameWExtention));
-						}
-						else
-						{
-							TimeSpan timeSpanWaiting = DateTime.Now - dateTimeBegin;
 						}
 					}
 					else

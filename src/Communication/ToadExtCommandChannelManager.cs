@@ -19,7 +19,7 @@ namespace Torritix.Toad.Communication
 		/// proxy is passed to StopAndClearChannel so it gets disposed.
 		/// </summary>
 		private static Torritix.Common.Threading.LazyReference<Torritix.Common.Communication.IToadExtCommandContract> s_lzIToadExtCommandContract =
-			new Torritix.Common.Threading.LazyReference<Torritix.Common.Communication.IToadExtCommandContract>(CreateAndOpenChannel, true, new Action<Torritix.Common.Communication.IToadExtCommandContract>(StopAndClearChannel));
+			new Torritix.Common.Threading.LazyReference<Torritix.Common.Communication.IToadExtCommandContract>(CreateAndOpenChannel, true, StopAndClearChannel);
 
 		#region public static Torritix.Common.Communication.IToadExtCommandContract GetToadExtCommandService(Torritix.Common.Map.ToadAppId toadAppId)
 

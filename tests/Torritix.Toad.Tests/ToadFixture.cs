@@ -54,7 +54,7 @@ namespace Torritix.Toad.Tests
 		/// </summary>
 		public int EndStandIns(int nSearchMs)
 		{
-			string sStandInSpec = Path.Combine(TestsDir, "Toad.exe");
+			string sStandInSpec = Path.Combine(TestsDir, Torritix.Common.CommonConstants.AppFileNameWExtention);
 			List<Process> listStandIns = new List<Process>();
 			for (int nMsec = 0; listStandIns.Count == 0 && nMsec <= nSearchMs; nMsec += 10)
 			{

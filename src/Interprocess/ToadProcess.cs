@@ -22,7 +22,7 @@ namespace Torritix.Toad.Interprocess
 
 		static bool s_bIsInterprocessInsideToadProcess = false;
 		/// <summary>
-		/// Controls sycnhonization attempt in the Toad only.
+		/// Controls synchronization attempt in the Toad only.
 		/// </summary>
 		public static bool IsInterprocessInsideToadProcess
 		{
